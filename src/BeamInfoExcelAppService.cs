@@ -57,9 +57,9 @@ namespace Zalvotia.Ics.BeamManagement.Infos
                 foreach (var beamInfo in GetSheetRecord(sheet, partProject.ProjectId, partProject.UnitProjectId, partProject.Id))
                 {
                     // Matching is by Code, and only among beams already stored for this part
-                    // project. The lookup list is loaded once, so a code repeated in the sheet
-                    // does not match a beam added earlier in the same loop.
-                    var beamEntity = allBeams.FirstOrDefault(_ => _.Code == beamInfo.Code);
+                    // project or added earlier in the same loop, so a code repeated in the sheet
+                    // updates that beam.
+                    var beamEntity = allBeams.Concat(beamEntities).FirstOrDefault(_ => _.Code == beamInfo.Code);
                     if (beamEntity == null)
                     {
                         beamEntity = ObjectMapper.Map<CreateBeamInfoDto, BeamInfo>(beamInfo);
@@ -67,10 +67,13 @@ namespace Zalvotia.Ics.BeamManagement.Infos
                     }
                     else
                     {
-                         // Maps onto the loaded entity, so its Id and any fields the update
+                         // Maps onto the found entity, so its Id and any fields the update
                          // mapping leaves alone are kept.
                          beamEntity = ObjectMapper.Map<UpdateBeamInfoDto, BeamInfo>(beamInfo, beamEntity);
-                         beamEntityUpdates.Add(beamEntity);
+                         if (!beamEntities.Contains(beamEntity))
+                         {
+                             beamEntityUpdates.Add(beamEntity);
+                         }
                     }
                 }
             }
@@ -100,7 +103,7 @@ namespace Zalvotia.Ics.BeamManagement.Infos
                 IRow row = (IRow)rows.Current;
 
                 //跳过首例为空的行（表头和汇总行）
-                if (row.GetCell(0) == null || row.GetCell(0).CellType == CellType.Blank || row.Cells.Count < 13)
+                if (row.GetCell(0) == null || row.GetCell(0).CellType == CellType.Blank)
                 {
                     continue;
                 }
@@ -171,9 +174,9 @@ namespace Zalvotia.Ics.BeamManagement.Infos
             }
 
             // Numeric cells use double.ToString with the current culture, so 12.5 may come out as
-            // "12,5". Formula and boolean cells return the cell type name, such as "Formula", not
-            // their value.
-            switch (cell.CellType)
+            // "12,5". Formula cells give their cached result; boolean cells return the cell type
+            // name, "Boolean", not their value.
+            switch (cell.CellType == CellType.Formula ? cell.CachedFormulaResultType : cell.CellType)
             {
                 case CellType.Blank:
                     return "";
@@ -220,11 +223,12 @@ namespace Zalvotia.Ics.BeamManagement.Infos
                 {
                     // Text dates are parsed with the current culture, so the same text can parse
                     // differently on another server. Numeric cells are read as spreadsheet date
-                    // serials.
-                    return cell.CellType ==
+                    // serials, as are formula cells by their cached result.
+                    var cellType = cell.CellType == CellType.Formula ? cell.CachedFormulaResultType : cell.CellType;
+                    return cellType ==
                     CellType.String ?
                         Convert.ToDateTime(cell.StringCellValue)
-                        : cell.CellType == CellType.Numeric ?
+                        : cellType == CellType.Numeric ?
                         cell.DateCellValue
                         : (DateTime?)null;
                 }

@@ -130,19 +130,23 @@ public class BeamInfoTests : IDisposable
         }
     }
 
-    /// <summary>A header row, a beam with a planned date, one without and a row with no code.</summary>
+    /// <summary>A header row, a beam with a planned date and a formula code, one with no date or trailing
+    /// cells, a row with no code and a beam with a formula date.</summary>
     private static ByteArrayContent Sheet(IWorkbook book, string beamType)
     {
         var sheet = book.CreateSheet();
-        string[][] rows = { new[] { "序号" }, new[] { "1", "2026-12-20", "KL-1" }, new[] { "2", null, "KL-2" }, new[] { "3", null, null } };
+        string[][] rows = { new[] { "序号" }, new[] { "1", "2026-12-20", "=\"KL-\"&A2" }, new[] { "2", null, "KL-2" }, new[] { "3", null, null },
+            new[] { "4", "=DATE(2026,12,21)", "KL-4" } };
         for (var r = 0; r < rows.Length; r++)
         {
             var row = sheet.CreateRow(r);
-            for (var c = 0; c < 14; c++)
+            for (var c = 0; c < (r == 2 ? 4 : 14); c++)
             {
-                row.CreateCell(c).SetCellValue(c < rows[r].Length ? rows[r][c] : c == 3 ? beamType : "x" + c);
+                var value = c < rows[r].Length ? rows[r][c] : c == 3 ? beamType : "x" + c;
+                if (value?.StartsWith('=') == true) row.CreateCell(c).SetCellFormula(value[1..]); else row.CreateCell(c).SetCellValue(value);
             }
         }
+        book.GetCreationHelper().CreateFormulaEvaluator().EvaluateAll();
         using var stream = new MemoryStream();
         book.Write(stream);
         return new ByteArrayContent(stream.ToArray());
@@ -161,9 +165,8 @@ public class BeamInfoTests : IDisposable
         Start();
         await ImportAsync(true, "box");
         var first = await ListAsync($"partProjectId={_part.Id}&sorting=code");
-        Assert.Equal(new[] { "KL-1 Void x6 Tower", "KL-2 NotInStock x6 Tower" },
-            first.Items.Select(x => $"{x.Code} {x.CurrentState} {x.ExtraProperties["KJ"]} {x.ProjectName}"));
-        Assert.Equal(new DateTime(2026, 12, 20), first.Items[0].PlanTime);
+        Assert.Equal(new[] { "KL-1 12-20 Void x6 Tower", "KL-2  NotInStock  Tower", "KL-4 12-21 Void x6 Tower" },
+            first.Items.Select(x => $"{x.Code} {x.PlanTime:MM-dd} {x.CurrentState} {x.ExtraProperties["KJ"]} {x.ProjectName}"));
 
         await ImportAsync(true, "T-beam");
         var second = await ListAsync($"partProjectId={_part.Id}&sorting=code");
@@ -179,6 +182,6 @@ public class BeamInfoTests : IDisposable
     {
         Start();
         await ImportAsync(false, "box");
-        Assert.Equal(new[] { "KL-1", "KL-2" }, (await ListAsync("sorting=code")).Items.Select(x => x.Code));
+        Assert.Equal(new[] { "KL-1", "KL-2", "KL-4" }, (await ListAsync("sorting=code")).Items.Select(x => x.Code));
     }
 }
