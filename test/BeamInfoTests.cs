@@ -165,8 +165,8 @@ public class BeamInfoTests : IDisposable
         Start();
         await ImportAsync(true, "box");
         var first = await ListAsync($"partProjectId={_part.Id}&sorting=code");
-        Assert.Equal(new[] { "KL-1 12-20 Void x6 Tower", "KL-2  NotInStock  Tower", "KL-4 12-21 Void x6 Tower" },
-            first.Items.Select(x => $"{x.Code} {x.PlanTime:MM-dd} {x.CurrentState} {x.ExtraProperties["KJ"]} {x.ProjectName}"));
+        Assert.Equal(new[] { "KL-1 2026-12-20 Void x6 Tower", "KL-2  NotInStock  Tower", "KL-4 2026-12-21 Void x6 Tower" },
+            first.Items.Select(x => $"{x.Code} {x.PlanTime:yyyy-MM-dd} {x.CurrentState} {x.ExtraProperties["KJ"]} {x.ProjectName}"));
 
         await ImportAsync(true, "T-beam");
         var second = await ListAsync($"partProjectId={_part.Id}&sorting=code");
