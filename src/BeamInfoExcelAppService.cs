@@ -95,7 +95,7 @@ namespace Zalvotia.Ics.BeamManagement.Infos
         /// </summary>
         protected virtual List<CreateBeamInfoDto> GetSheetRecord(ISheet sheet, Guid projectId, Guid unitProjectId, Guid partProjectId)
         {
-            List<CreateBeamInfoDto> beaminfos = new();
+            List<CreateBeamInfoDto> beamInfos = new();
 
             System.Collections.IEnumerator rows = sheet.GetRowEnumerator();
             while (rows.MoveNext())
@@ -156,10 +156,10 @@ namespace Zalvotia.Ics.BeamManagement.Infos
                 .SetProperty("XX", xx)
                 .SetProperty("BZX", bzx)
                 .SetProperty("ZZGBFX", zzgbfx);
-                beaminfos.Add(beamInfo);
+                beamInfos.Add(beamInfo);
             }
 
-            return beaminfos;
+            return beamInfos;
         }
 
         /// <summary>

@@ -78,16 +78,16 @@ public class SuperBeamInfoAppService : CrudAppService<
             dto.ProjectName = project.Name;
         }
 
-        var unitproject = await UnitProjectRepository.FirstOrDefaultAsync(_ => _.Id == dto.UnitProjectId);
-        if (unitproject != null)
+        var unitProject = await UnitProjectRepository.FirstOrDefaultAsync(_ => _.Id == dto.UnitProjectId);
+        if (unitProject != null)
         {
-            dto.UnitProjectName = unitproject.Name;
+            dto.UnitProjectName = unitProject.Name;
         }
 
-        var partproject = await PartProjectRepository.FirstOrDefaultAsync(_ => _.Id == dto.PartProjectId);
-        if (partproject != null)
+        var partProject = await PartProjectRepository.FirstOrDefaultAsync(_ => _.Id == dto.PartProjectId);
+        if (partProject != null)
         {
-            dto.PartProjectName = partproject.Name;
+            dto.PartProjectName = partProject.Name;
         }
 
         return dto;
