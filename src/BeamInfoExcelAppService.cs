@@ -181,8 +181,7 @@ namespace Zalvotia.Ics.BeamManagement.Infos
                 case CellType.Blank:
                     return "";
                 case CellType.Numeric:
-                    double d = cell.NumericCellValue;
-                    return d.ToString();
+                    return cell.NumericCellValue.ToString();
                 case CellType.String:
                     return cell.StringCellValue;
                 default:
@@ -230,7 +229,7 @@ namespace Zalvotia.Ics.BeamManagement.Infos
                         Convert.ToDateTime(cell.StringCellValue)
                         : cellType == CellType.Numeric ?
                         cell.DateCellValue
-                        : (DateTime?)null;
+                        : null;
                 }
             }
             catch (Exception)
