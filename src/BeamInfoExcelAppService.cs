@@ -194,47 +194,33 @@ namespace Zalvotia.Ics.BeamManagement.Infos
         protected virtual double GetCellNumeric(IRow row, int cellnum)
         {
             ICell cell = row.GetCell(cellnum);
-            try
+            if (cell != null)
             {
-                if (cell != null)
+                return cell.CellType switch
                 {
-                    return cell.CellType switch
-                    {
-                        CellType.Formula => cell.NumericCellValue,
-                        CellType.Numeric => cell.NumericCellValue,
-                        CellType.String => Convert.ToDouble(cell.StringCellValue),
-                        _ => 0
-                    };
-                }
-            }
-            catch (Exception)
-            {
-                throw;
+                    CellType.Formula => cell.NumericCellValue,
+                    CellType.Numeric => cell.NumericCellValue,
+                    CellType.String => Convert.ToDouble(cell.StringCellValue),
+                    _ => 0
+                };
             }
             return 0;
         }
         protected virtual DateTime? GetCellDateTime(IRow row, int cellnum)
         {
             ICell cell = row.GetCell(cellnum);
-            try
+            if (cell != null)
             {
-                if (cell != null)
-                {
-                    // Text dates are parsed with the current culture, so the same text can parse
-                    // differently on another server. Numeric cells are read as spreadsheet date
-                    // serials, as are formula cells by their cached result.
-                    var cellType = cell.CellType == CellType.Formula ? cell.CachedFormulaResultType : cell.CellType;
-                    return cellType ==
-                    CellType.String ?
-                        Convert.ToDateTime(cell.StringCellValue)
-                        : cellType == CellType.Numeric ?
-                        cell.DateCellValue
-                        : null;
-                }
-            }
-            catch (Exception)
-            {
-                throw;
+                // Text dates are parsed with the current culture, so the same text can parse
+                // differently on another server. Numeric cells are read as spreadsheet date
+                // serials, as are formula cells by their cached result.
+                var cellType = cell.CellType == CellType.Formula ? cell.CachedFormulaResultType : cell.CellType;
+                return cellType ==
+                CellType.String ?
+                    Convert.ToDateTime(cell.StringCellValue)
+                    : cellType == CellType.Numeric ?
+                    cell.DateCellValue
+                    : null;
             }
             return default;
         }
