@@ -32,7 +32,7 @@ public class SuperBeamInfoAppService : CrudAppService<
     {
         _repository = repository;
         LocalizationResource = typeof(BeamManagementResource);
-        // Selects this module's AutoMapper profiles for entity/DTO mapping.
+        // Selects this module's object mapping for entity/DTO mapping.
         ObjectMapperContext = typeof(BeamManagementApplicationModule);
     }
 
