@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Zalvotia.Ics.BeamManagement.Infos;
 using Zalvotia.Ics.BeamManagement.Infos.Dtos;
 using Zalvotia.Ics.BeamManagement.Localization;
 using Zalvotia.Ics.ProjectManagement.Projects;
